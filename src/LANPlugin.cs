@@ -41,6 +41,15 @@ namespace CyreZo
 
         public override event StateChangedDelegate DeviceInitialized;
 
+        public LANPlugin(NetworkAdapter adapter)
+        {
+            device = adapter;
+            bugHandler = new BugsHandler();
+            curConInfo = new CurrentConnectionInfo();
+            shutdownDevice = new ManualResetEvent(false);
+            thrdLAN = new Thread(new ThreadStart(runLANProcesses));
+        }
+
         public class DeviceControlAPI
         {
             [DllImport("CTW008P.dll", EntryPoint = "DevconRun", CharSet = System.Runtime.InteropServices.CharSet.Ansi)]
