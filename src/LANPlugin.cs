@@ -301,8 +301,8 @@ namespace CyreZo
 
                 int intCount;
                 intCount = Marshal.ReadInt32(ptrIfTable);
-                int intPtr;
-                intPtr = 4 + (int)ptrIfTable;
+                long intPtr;
+                intPtr = 4 + (long)ptrIfTable;
                 MIB_IFROW[] objRows;
                 objRows = new MIB_IFROW[intCount];
 
@@ -361,8 +361,8 @@ namespace CyreZo
 
                 int intCount;
                 intCount = Marshal.ReadInt32(ptrIfTable);
-                int intPtr;
-                intPtr = 4 + (int)ptrIfTable;
+                long intPtr;
+                intPtr = 4 + (long)ptrIfTable;
                 MIB_IFROW[] objRows;
                 objRows = new MIB_IFROW[intCount];
 

@@ -1,4 +1,7 @@
 using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using CyreZo;
 using Xunit;
 
@@ -15,6 +18,70 @@ public class LANPluginTests
         lan.ConnectionStateChanged += delegate(NetworkType t, int code, string m) { lock (events) events.Add("ConnectionStateChanged " + code); };
         lan.NetworkStateChanged += delegate(NetworkType t, int code, string m, NetworkStateType s) { lock (events) events.Add("NetworkStateChanged " + code + " " + s); };
         return lan;
+    }
+
+    // A local HTTP server standing in for the internet: answers 200 to every GET until it is closed.
+    private static HttpListener Serve()
+    {
+        TcpListener port = new TcpListener(IPAddress.Loopback, 0);
+        port.Start();
+        DevicesUtil.CheckURL = "http://127.0.0.1:" + ((IPEndPoint)port.LocalEndpoint).Port + "/";
+        port.Stop();
+
+        HttpListener http = new HttpListener();
+        http.Prefixes.Add(DevicesUtil.CheckURL);
+        http.Start();
+        new Thread(delegate()
+        {
+            try
+            {
+                while (true)
+                    http.GetContext().Response.Close();
+            }
+            catch (HttpListenerException)
+            {
+            }
+            catch (System.ObjectDisposedException)
+            {
+            }
+        }) { IsBackground = true }.Start();
+        return http;
+    }
+
+    [Theory]
+    [InlineData(true, "MediaStateChanged 11402", NetworkStateType.HttpGETSuccessfulMediaOperational)]
+    [InlineData(false, "MediaStateChanged 11404", NetworkStateType.ConnectionProblemInternet)]
+    public void OpenDeviceOnLoopback(bool httpGetAnswers, string mediaEvent, NetworkStateType state)
+    {
+        List<string> events = new List<string>();
+        LANPlugin lan = Create("lo", events);
+        HttpListener http = Serve();
+        if (!httpGetAnswers)
+            http.Close();
+
+        Assert.True(lan.OpenDevice());
+        Assert.Equal(new[] { mediaEvent, "DeviceInitialized 10004" }, events);
+        Assert.Equal(state, lan.ActiveState);
+        Assert.True(lan.CloseDevice());
+        http.Close();
+    }
+
+    [Fact]
+    public void ThreadRaisesTraffic()
+    {
+        LANPlugin lan = Create("lo", new List<string>());
+        HttpListener http = Serve();
+        ManualResetEvent traffic = new ManualResetEvent(false);
+        lan.TrafficOccurred += delegate(NetworkType t, int sent, int recd)
+        {
+            if (sent > 0 && recd > 0)
+                traffic.Set();
+        };
+
+        lan.OpenDevice();
+        Assert.True(traffic.WaitOne(15000));
+        Assert.True(lan.CloseDevice());
+        http.Close();
     }
 
     [Fact]
