@@ -587,7 +587,7 @@ namespace CyreZo
                     string ipAddress, subnetMask;
 
                     DevicesUtil.getDHCPData(device.Name, out dhcpEnabled, out ipAddress, out subnetMask);
-                    curConInfo.IPAddress = subnetMask;
+                    curConInfo.IPAddress = ipAddress;
                 }
 
                 if (TrafficOccurred != null)
@@ -650,7 +650,7 @@ namespace CyreZo
                     string ipAddress, subnetMask;
 
                     DevicesUtil.getDHCPData(device.Name, out dhcpEnabled, out ipAddress, out subnetMask);
-                    curConInfo.IPAddress = subnetMask;
+                    curConInfo.IPAddress = ipAddress;
                 }
 
                 if (ConnectionStateChanged != null)
@@ -925,6 +925,8 @@ namespace CyreZo
             try
             {
                 zmProfile = profile;
+                isconnected = true;
+                onConnectionStateChanged(10202, "LAN connected.");
                 val = true;
             }
             catch

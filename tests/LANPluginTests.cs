@@ -80,6 +80,7 @@ public class LANPluginTests
 
         lan.OpenDevice();
         Assert.True(traffic.WaitOne(15000));
+        Assert.Equal("127.0.0.1", lan.ConnectInfo.IPAddress);
         Assert.True(lan.CloseDevice());
         http.Close();
     }
@@ -104,6 +105,20 @@ public class LANPluginTests
         Assert.True(lan.OpenDevice());
         Assert.Equal(2, events.Count);
         Assert.True(lan.CloseDevice());
+    }
+
+    [Fact]
+    public void ConnectThenCloseDevice()
+    {
+        List<string> events = new List<string>();
+        LANPlugin lan = Create("lo", events);
+
+        Assert.True(lan.Connect(new Profile()));
+        Assert.Equal(new[] { "ConnectionStateChanged 10202" }, events);
+        Assert.Equal("127.0.0.1", lan.ConnectInfo.IPAddress);
+
+        Assert.True(lan.CloseDevice());
+        Assert.Equal("ConnectionStateChanged 10204", events[1]);
     }
 
     [Fact]
