@@ -723,6 +723,8 @@ namespace CyreZo
                 startThread();
                 
                 bugHandler.Log(LogInfoLevel.DEBUG, "Beginning thread...", "CyreZo");
+                shutdownDevice = new ManualResetEvent(false);
+                thrdLAN = new Thread(new ThreadStart(runLANProcesses));
                 thrdLAN.Name = "LANthread";
                 thrdLAN.Start();
 

@@ -105,6 +105,11 @@ public class LANPluginTests
         Assert.True(lan.OpenDevice());
         Assert.Equal(2, events.Count);
         Assert.True(lan.CloseDevice());
+
+        // Opened again after it was closed: a new thread, the same events.
+        Assert.True(lan.OpenDevice());
+        Assert.Equal(new[] { events[0], events[1], events[0], events[1] }, events);
+        Assert.True(lan.CloseDevice());
     }
 
     [Fact]
