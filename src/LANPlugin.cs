@@ -286,9 +286,8 @@ namespace CyreZo
         private void getIfTable(string strPattern, out uint uintSent, out uint uintRecd, out bool mediaOperational)
         {
             uint uintLen = 0;
-            int supress = 0;
-            uintSent = (uint)supress;
-            uintRecd = (uint)supress;
+            uintSent = 0;
+            uintRecd = 0;
             mediaOperational = false;
 
             try
@@ -309,8 +308,8 @@ namespace CyreZo
                 ASCIIEncoding objEncoding;
                 objEncoding = new ASCIIEncoding();
 
-                uintSent = (uint)(supress = 0);
-                uintRecd = (uint)supress;
+                uintSent = 0;
+                uintRecd = 0;
 
                 for (int i = 0; i < intCount; i++)
                 {
@@ -421,8 +420,7 @@ namespace CyreZo
         {
             try
             {
-                int initial = 0;
-                uint uintSent = (uint)initial; uint uintRecd = (uint)initial;
+                uint uintSent = 0; uint uintRecd = 0;
                 bool mediaOperational = false;
 
                 getIfTable(device.DescriptiveName, out uintSent, out uintRecd, out mediaOperational);
