@@ -317,11 +317,11 @@ namespace CyreZo
 
                     if (objEncoding.GetString(objRows[i].bDescr, 0, objRows[i].bDescr.Length).IndexOf(strPattern) >= 0)
                     {
-                        if (objRows[i].dwOperStatus == 5)
+                        if (objRows[i].dwOperStatus == (uint)OperateStatus.Operational)
                             mediaOperational = true;
-                        else if (objRows[i].dwOperStatus == 0)
+                        else if (objRows[i].dwOperStatus == (uint)OperateStatus.NonOperational)
                             mediaOperational = false;
-                        else if (objRows[i].dwOperStatus > 2)
+                        else if (objRows[i].dwOperStatus > (uint)OperateStatus.Disconnected)
                             mediaOperational = true;
                         else
                             mediaOperational = false;
@@ -376,11 +376,11 @@ namespace CyreZo
                     {
                         uintNetStatus = objRows[i].dwOperStatus;
 
-                        if (objRows[i].dwOperStatus == 5)
+                        if (objRows[i].dwOperStatus == (uint)OperateStatus.Operational)
                             mediaOperational = true;
-                        else if (objRows[i].dwOperStatus == 0)
+                        else if (objRows[i].dwOperStatus == (uint)OperateStatus.NonOperational)
                             mediaOperational = false;
-                        else if (objRows[i].dwOperStatus > 2)
+                        else if (objRows[i].dwOperStatus > (uint)OperateStatus.Disconnected)
                             mediaOperational = true;
                         else
                             mediaOperational = false;
@@ -405,7 +405,7 @@ namespace CyreZo
         {
             try
             {
-                uint status = (int)OperateStatus.NonOperational;
+                uint status = (uint)OperateStatus.NonOperational;
 
                 getIfTable(device.DescriptiveName, out status, out mediaOperational);
                 newStatus = (OperateStatus)Enum.Parse(typeof(OperateStatus), status.ToString(), true);
