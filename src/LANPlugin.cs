@@ -64,7 +64,6 @@ namespace CyreZo
                 int sent = 0;
                 int recd = 0;
                 int checkInternetReachability = 0;
-                OperateStatus newOperStat = OperateStatus.NonOperational;
                 bool isMediaOperational = false;
 
                 try
